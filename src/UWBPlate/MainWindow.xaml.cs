@@ -47,7 +47,7 @@ namespace UWBPlate
         }
 
         /// <summary>
-        /// The config and DB settings must both load before anything else runs. Either failure
+        /// The config, DB and ID settings must all load before anything else runs. Any failure
         /// exits the process after a dialog.
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -62,6 +62,11 @@ namespace UWBPlate
             if (!ReadDBInfo())
             {
                 TalvoLin.ShowDialog("Failed to read db info!");
+                Environment.Exit(0);
+            }
+            if (!ReadLoginInfo())
+            {
+                TalvoLin.ShowDialog("Failed to read id info!");
                 Environment.Exit(0);
             }
         }
@@ -1054,6 +1059,32 @@ namespace UWBPlate
                 {
                     Logger.Instance.Error("MainWindow:ReadDBInfo : " + ex.Message + " ---" + dbInfoFile);
                     return false;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Loads the worker ID and the Option password from Id.xml. Returns false for a missing
+        /// file or a parse error.
+        /// </summary>
+        public bool ReadLoginInfo()
+        {
+            if (System.IO.File.Exists(IDInfoFile))
+            {
+                try
+                {
+                    using (var reader = new System.IO.StreamReader(IDInfoFile))
+                    {
+                        var serializer = new XmlSerializer(typeof(LoginInfo));
+                        loginInfo = (LoginInfo)serializer.Deserialize(reader);
+                    }
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error("MainWindow:ReadLoginInfo : " + ex.Message + " ---" + IDInfoFile);
                 }
             }
 

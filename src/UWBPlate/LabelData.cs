@@ -1,0 +1,6 @@
+namespace UWBPlate
+{
+    public class LabelData
+    {
+    }
+}
