@@ -157,13 +157,12 @@ namespace UWBPlate
                 }
 
                 string errorMsg = "";
+                bool bRightPassed = false;
                 if (CheckBarcode(strBarcodeRight, ref this.scannedRight, ref errorMsg))
                 {
                     if(CheckJigBarcode(this.scannedRight.ModelNo, "Right", mainWindow.strJigRight))
                     {
-                        // DialogResult is set here, but the code below still runs on the same
-                        // call, so the lot and model cross-check happens afterwards.
-                        this.DialogResult = true;
+                        bRightPassed = true;
                     }
                     else
                     {
@@ -204,6 +203,11 @@ namespace UWBPlate
                     }
                 }
 
+                // The pair is accepted only once the cross-check above has passed.
+                if (bRightPassed)
+                {
+                    this.DialogResult = true;
+                }
                 txtRightLabel.Text = string.Empty;
                 txtLeftLabel.Text = string.Empty;
                 txtRightLabel.IsReadOnly = false;

@@ -76,8 +76,7 @@ namespace UWBPlate
                     break;
 
                 case MessageBoxButtonType.YesNo:
-                    // Only the default button is changed here; OK stays visible alongside Yes and
-                    // No.
+                    OK.Visibility = Visibility.Hidden;
                     Yes.IsDefault = true;
                     break;
                 default:
@@ -102,9 +101,9 @@ namespace UWBPlate
                     ImageSource = String.Format(@"/Resources/warning.png");
                     break;
 
-                // MessageBoxImage.None leaves the path empty.
+                // MessageBoxImage.None shows no image.
                 default:
-                    break;
+                    return;
             }
             Uri uri = new Uri(ImageSource, UriKind.RelativeOrAbsolute);
             ImageBox.Source = new BitmapImage(uri);
