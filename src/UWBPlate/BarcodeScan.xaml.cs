@@ -185,6 +185,7 @@ namespace UWBPlate
                     {
                         TalvoLin.ShowDialog("Lot No. doesn't match!");
                         Logger.Instance.Warn("Lot No. doesn't match!");
+                        txtRightLabel.Text = "";
                         return;
                     }
                     else
@@ -197,6 +198,7 @@ namespace UWBPlate
                             {
                                 TalvoLin.ShowDialog("Model No. doesn't match!");
                                 Logger.Instance.Warn("Model No. doesn't match!");
+                                txtRightLabel.Text = "";
                                 return;
                             }
                         }
