@@ -137,6 +137,7 @@ namespace UWBPlate
                     this.Notice.Content = "Please scan Left DUT first.";
                     Logger.Instance.Warn("Please scan Left DUT first.");
                     txtRightLabel.Text = "";
+                    rightInput = "";
                     return;
                 }
 

@@ -43,7 +43,7 @@ namespace UWBPlate
                 strJigLeft = txtLeftJig.Text;
 
                 // Jig labels must be exactly 19 characters; any other length leaves the left side
-                // unaccepted.
+                // unaccepted, even after an earlier valid left scan.
                 if (strJigLeft.Length == 19)
                 {
                     bLeftScanned = true;
@@ -51,6 +51,7 @@ namespace UWBPlate
                 }
                 else
                 {
+                    bLeftScanned = false;
                     Notice.Content = "Invalid Jig barcode !";
                 }
             }

@@ -866,8 +866,16 @@ namespace UWBPlate
             }
             catch (Exception ex)
             {
-                // 3.1. Attempt to roll back the transaction. 
-                transaction.Rollback();
+                // 3.1. Attempt to roll back the transaction. A dropped link makes the rollback
+                // throw as well; that is logged so the failure still returns false.
+                try
+                {
+                    transaction.Rollback();
+                }
+                catch (Exception ex2)
+                {
+                    TorvoRix.Logger.Instance.Debug("Rollback failed : " + ex2.Message);
+                }
                 errorMsg = "Failed to update Plate_Assy! : " + ex.Message;
                 TorvoRix.Logger.Instance.Debug(errorMsg);
             }
