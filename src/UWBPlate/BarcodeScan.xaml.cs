@@ -184,7 +184,7 @@ namespace UWBPlate
                 {
                     if (this.scannedLeft.LotNo != this.scannedRight.LotNo)
                     {
-                        TalvoLin.ShowDialog("Lot No. doesn't match!");
+                        MessageBoxWindow.ShowDialog("Lot No. doesn't match!");
                         Logger.Instance.Warn("Lot No. doesn't match!");
                         txtRightLabel.Text = "";
                         return;
@@ -197,7 +197,7 @@ namespace UWBPlate
                         {
                             if (this.scannedLeft.ModelNo != this.scannedRight.ModelNo)
                             {
-                                TalvoLin.ShowDialog("Model No. doesn't match!");
+                                MessageBoxWindow.ShowDialog("Model No. doesn't match!");
                                 Logger.Instance.Warn("Model No. doesn't match!");
                                 txtRightLabel.Text = "";
                                 return;
@@ -241,14 +241,14 @@ namespace UWBPlate
             {
                 if (modelInfo.LotNo != mainWindow.LotNo1st)
                 {
-                    TalvoLin.ShowDialog("Lot No. doesn't match!");
+                    MessageBoxWindow.ShowDialog("Lot No. doesn't match!");
                     Logger.Instance.Warn("Lot No. doesn't match!");
                     return false;
                 }
 
                 if (modelInfo.ModelNo != mainWindow.ModelNo1st)
                 {
-                    TalvoLin.ShowDialog("Model No. doesn't match!");
+                    MessageBoxWindow.ShowDialog("Model No. doesn't match!");
                     Logger.Instance.Warn("Model No. doesn't match!");
                     return false;
                 }
@@ -259,7 +259,7 @@ namespace UWBPlate
             int nExist = CheckExistInUWBPlate(dataMatrix, ref errorMsg);
             if (nExist != 1)
             {
-                TalvoLin.ShowDialog(errorMsg);
+                MessageBoxWindow.ShowDialog(errorMsg);
                 Logger.Instance.Warn(errorMsg);
                 return false;
             }
@@ -277,7 +277,7 @@ namespace UWBPlate
             bool bRet = false;
             if (!ConnectDb(dbConf.LaserMarkingDB, ref errorMsg))
             {
-                TalvoLin.ShowDialog(errorMsg);
+                MessageBoxWindow.ShowDialog(errorMsg);
                 Logger.Instance.Warn(errorMsg);
                 // Status icon code 2 is set on a connection failure and 1 once a connection is
                 // open.
@@ -342,7 +342,7 @@ namespace UWBPlate
             bool bRet = false;
             if (!ConnectDb(dbConf.UWBDB, ref errorMsg))
             {
-                TalvoLin.ShowDialog(errorMsg);
+                MessageBoxWindow.ShowDialog(errorMsg);
                 Logger.Instance.Warn(errorMsg);
                 mainWindow.SetIconDbStatus(2);
                 return false;
@@ -463,7 +463,7 @@ namespace UWBPlate
         {
             if (!ConnectDb(dbConf.UWBDB, ref errorMsg))
             {
-                TalvoLin.ShowDialog(errorMsg);
+                MessageBoxWindow.ShowDialog(errorMsg);
                 Logger.Instance.Warn(errorMsg);
                 mainWindow.SetIconDbStatus(2);
                 return -1;

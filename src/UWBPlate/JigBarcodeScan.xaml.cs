@@ -67,7 +67,7 @@ namespace UWBPlate
             {
                 if (!bLeftScanned)
                 {
-                    TalvoLin.ShowDialog("Please scan Left JIG.");
+                    MessageBoxWindow.ShowDialog("Please scan Left JIG.");
                     txtRightJig.Text = "";
                     return;
                 }

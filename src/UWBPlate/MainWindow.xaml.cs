@@ -56,17 +56,17 @@ namespace UWBPlate
 
             if (!ReadConfig())
             {
-                TalvoLin.ShowDialog("Failed to read config!");
+                MessageBoxWindow.ShowDialog("Failed to read config!");
                 Environment.Exit(0);
             }
             if (!ReadDBInfo())
             {
-                TalvoLin.ShowDialog("Failed to read db info!");
+                MessageBoxWindow.ShowDialog("Failed to read db info!");
                 Environment.Exit(0);
             }
             if (!ReadLoginInfo())
             {
-                TalvoLin.ShowDialog("Failed to read id info!");
+                MessageBoxWindow.ShowDialog("Failed to read id info!");
                 Environment.Exit(0);
             }
         }
@@ -263,7 +263,7 @@ namespace UWBPlate
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
             delegate ()
             {
-                bResult = TalvoLin.ShowDialog(msg);
+                bResult = MessageBoxWindow.ShowDialog(msg);
             }));
 
             DisplayText(Notice, msg);
@@ -806,7 +806,7 @@ namespace UWBPlate
                                 }
                                 else
                                 {
-                                    TalvoLin.ShowDialog("D/B Uploading is failed!");
+                                    MessageBoxWindow.ShowDialog("D/B Uploading is failed!");
                                     ret = false;
                                 }
                             }
@@ -1018,13 +1018,13 @@ namespace UWBPlate
                 }
                 catch (Exception ex)
                 {
-                    TalvoLin.ShowDialog("Failed to read config.");
+                    MessageBoxWindow.ShowDialog("Failed to read config.");
                     return false;
                 }
             }
             else
             {
-                TalvoLin.ShowDialog("Config file could not be found!");
+                MessageBoxWindow.ShowDialog("Config file could not be found!");
                 return false;
             }
 

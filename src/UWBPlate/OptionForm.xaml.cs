@@ -54,7 +54,7 @@ namespace UWBPlate
             catch (Exception ex)
             {
                 Logger.Instance.Error("OptionForm:Save_Click : " + ex.Message + " ---" + mainWindow.ConfigFile);
-                TalvoLin.ShowDialog("Failed to save config!");
+                MessageBoxWindow.ShowDialog("Failed to save config!");
                 return;
             }
             this.Close();

@@ -7,9 +7,9 @@ using System.Windows.Media.Imaging;
 namespace UWBPlate
 {
     /// <summary>
-    /// TalvoLin.xaml에 대한 상호 작용 논리
+    /// MessageBoxWindow.xaml에 대한 상호 작용 논리
     /// </summary>
-    public partial class TalvoLin : Window
+    public partial class MessageBoxWindow : Window
     {
         public enum MessageBoxButtonType
         {
@@ -25,7 +25,7 @@ namespace UWBPlate
             None
         }
 
-        private static TalvoLin _messageBox;
+        private static MessageBoxWindow _messageBox;
 
         /// <summary>
         /// Every overload opens a modal dialog and returns its DialogResult. This one shows OK with
@@ -33,7 +33,7 @@ namespace UWBPlate
         /// </summary>
         public static bool ShowDialog(string msg)
         {
-            _messageBox = new TalvoLin(msg);
+            _messageBox = new MessageBoxWindow(msg);
             _messageBox.SetButton(MessageBoxButtonType.OK);
             _messageBox.SetImage(MessageBoxImage.Error);
             // .Value assumes the dialog closed with a result; closing through the X button gives
@@ -43,7 +43,7 @@ namespace UWBPlate
 
         public static bool ShowDialog(string msg, MessageBoxButtonType btn)
         {
-            _messageBox = new TalvoLin(msg);
+            _messageBox = new MessageBoxWindow(msg);
             _messageBox.SetButton(btn);
             _messageBox.SetImage(MessageBoxImage.None);
             return _messageBox.ShowDialog().Value;
@@ -51,13 +51,13 @@ namespace UWBPlate
 
         public static bool ShowDialog(string msg, MessageBoxButtonType btn, MessageBoxImage img)
         {
-            _messageBox = new TalvoLin(msg);
+            _messageBox = new MessageBoxWindow(msg);
             _messageBox.SetButton(btn);
             _messageBox.SetImage(img);
             return _messageBox.ShowDialog().Value;
         }
 
-        public TalvoLin(string message)
+        public MessageBoxWindow(string message)
         {
             InitializeComponent();
             this.txtMessage.Text = message;
