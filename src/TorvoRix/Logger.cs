@@ -37,7 +37,6 @@ namespace TorvoRix
             // File name = date
             LogFile = CurrentPath + @"\" + DateTime.Now.ToString("yyyyMMdd-HH") + ".log";
 
-            FileInfo DirLog = new FileInfo(LogFile);
             DirectoryInfo Directory = new DirectoryInfo(CurrentPath);
             if (!Directory.Exists)
             {
@@ -49,7 +48,6 @@ namespace TorvoRix
                     // keeps its attributes.
                     Directory.Attributes |= FileAttributes.Hidden;
                 }
-                Directory = new DirectoryInfo(CurrentPath);
             }
 
             return true;

@@ -284,7 +284,7 @@ namespace UWBPlate
             {
                 myconn.Open();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 SetIconDbStatus(2);
                 errorMsg = "Failed to open DB!";
@@ -582,7 +582,7 @@ namespace UWBPlate
             {
                 sqlConnection.Open();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 SetIconDbStatus(2);
                 errorMsg = "Failed to open DB!";
@@ -962,10 +962,10 @@ namespace UWBPlate
             passwordWindow.ShowDialog();
             if (passwordWindow.bSuccess)
             {
-                var OptionForm = new OptionForm(this);
-                OptionForm.Owner = this;
-                OptionForm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                OptionForm.ShowDialog();
+                var optionForm = new OptionForm(this);
+                optionForm.Owner = this;
+                optionForm.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                optionForm.ShowDialog();
 
                 // Reloads the settings the option form may have saved. Port and line changes take
                 // effect from the next cycle.
@@ -992,8 +992,7 @@ namespace UWBPlate
             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
             {
-                var mybrush = new SolidColorBrush(color);
-                component.Background = mybrush;
+                component.Background = new SolidColorBrush(color);
                 component.Content = text;
             }));
         }
@@ -1004,19 +1003,17 @@ namespace UWBPlate
         /// </summary>
         public bool ReadConfig()
         {
-            string sFilePath = ConfigFile;
-
-            if (System.IO.File.Exists(sFilePath))
+            if (System.IO.File.Exists(ConfigFile))
             {                
                 try
                 {
-                    using (var reader = new System.IO.StreamReader(sFilePath))
+                    using (var reader = new System.IO.StreamReader(ConfigFile))
                     {
                         var serializer = new XmlSerializer(typeof(Config));
                         config = (Config)serializer.Deserialize(reader);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     MessageBoxWindow.ShowDialog("Failed to read config.");
                     return false;

@@ -90,15 +90,15 @@ namespace UWBPlate
             switch (icon)
             {
                 case MessageBoxImage.Question:
-                    ImageSource = String.Format(@"/Resources/question.png");
+                    ImageSource = @"/Resources/question.png";
                     break;
 
                 case MessageBoxImage.Information:
-                    ImageSource = String.Format(@"/Resources/info.png");
+                    ImageSource = @"/Resources/info.png";
                     break;
 
                 case MessageBoxImage.Error:
-                    ImageSource = String.Format(@"/Resources/warning.png");
+                    ImageSource = @"/Resources/warning.png";
                     break;
 
                 // MessageBoxImage.None shows no image.
