@@ -89,7 +89,7 @@ namespace UWBPlate
                         bLeftScanned = true;
                         // With "Left only" checked, a valid left label closes the dialog by
                         // itself.
-                        if (UseRight.IsChecked == true)
+                        if (LeftOnly.IsChecked == true)
                         {
                             this.DialogResult = true;
                         }
@@ -193,7 +193,7 @@ namespace UWBPlate
                     {
                         // Models must match only when both sides are in use; in "Left only" mode
                         // just the lot is compared.
-                        if (UseRight.IsChecked == false)
+                        if (LeftOnly.IsChecked == false)
                         {
                             if (this.scannedLeft.ModelNo != this.scannedRight.ModelNo)
                             {
@@ -540,9 +540,9 @@ namespace UWBPlate
         /// "Left only" disables the right field and tells the main window the right side is not in
         /// use.
         /// </summary>
-        private void UseRight_Click(object sender, RoutedEventArgs e)
+        private void LeftOnly_Click(object sender, RoutedEventArgs e)
         {
-            if (UseRight.IsChecked == true)
+            if (LeftOnly.IsChecked == true)
             {
                 txtRightLabel.IsEnabled = false;
                 mainWindow.RightUse = false;

@@ -415,7 +415,7 @@ namespace UWBPlate
             // The buffer is filled with 0xFF so that a packet of four zero bytes is never mistaken
             // for a received all-zero packet before any data has arrived.
             byte[] recvPkt = { 0xFF, 0xFF, 0xFF, 0xFF };
-            byte[] nope = { 0, 0, 0, 0 };
+            byte[] releasePkt = { 0, 0, 0, 0 };
             byte BUTTON = 0x01;
             byte EMERGENCY = 0x02;
             byte BUMPERSENSOR = 0x03;
@@ -444,7 +444,7 @@ namespace UWBPlate
                     // An all-zero packet ends the cycle only after the button code has been seen.
                     // It keeps the current ret, so a fault seen earlier still returns -1 even
                     // though the press released normally.
-                    if (bReceived && nope.SequenceEqual(recvPkt))
+                    if (bReceived && releasePkt.SequenceEqual(recvPkt))
                     {
                         if (ret == 0)
                         {
@@ -467,7 +467,7 @@ namespace UWBPlate
                         // port stays open on this path.
                         return ret;
                     }
-                    else if (ret == -1 && nope.SequenceEqual(recvPkt))
+                    else if (ret == -1 && releasePkt.SequenceEqual(recvPkt))
                     {
                         error = "ready";
                         TorvoRix.Logger.Instance.Warn("비상 해지 후 ready ");
