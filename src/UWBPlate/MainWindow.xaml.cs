@@ -429,7 +429,7 @@ namespace UWBPlate
             // which gives the operator time to clear the fault.
             for (i = 0; i < waitTime; i++)
             {
-                if (serialComm.Receive(recvPkt, 4) > 0)
+                if (serialComm.Receive(recvPkt, recvPkt.Length) > 0)
                 {
                     // Each code is checked in every byte position, so it counts wherever it lands
                     // within the four-byte packet.
